@@ -229,7 +229,7 @@ namespace LorreVik
                 {
                     _ = System.Threading.Tasks.Task.Run(async () => 
                     {
-                        await LorreVik.Services.AutoUpdater.CheckForUpdatesAsync(silentMode: true);
+                        await LorreVik.Services.AutoUpdater.CheckForUpdatesAsync(silent: true);
                     });
                 }
                 catch { }

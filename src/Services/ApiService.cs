@@ -23,7 +23,9 @@ namespace LorreVik.Services
             get
             {
                 // Recomputed on every access. Each request reads it once, when the request URL is
-                // built.
+                // built. LORREVIK_API_URL, when set, points the app at another relay (the stand-in).
+                string overrideUrl = Environment.GetEnvironmentVariable("LORREVIK_API_URL");
+                if (!string.IsNullOrEmpty(overrideUrl)) return overrideUrl;
                 return SecurityHelper.DecryptXor(EncryptedBaseUrl, 90);
             }
         }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LorreVik
+{
+    public partial class App : Application
+    {
+    }
+}

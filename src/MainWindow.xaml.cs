@@ -179,6 +179,9 @@ namespace LorreVik
             {
                 TxtDeviceName.Text = $"Nama PC: {Environment.MachineName}";
 
+                // Tunggu sampai jendela tampil (konstruktor memanggil metode ini sebelum Show)
+                await Dispatcher.Yield();
+
                 // Tampilkan jendela pengatur jika password belum ada
                 if (!AccessPasswordManager.HasPassword())
                 {
@@ -464,10 +467,6 @@ namespace LorreVik
                     if (isSocketConnected)
                     {
                         TxtStatus.Text = "Siap Digunakan (Online)";
-
-                        // Simpan ke Trusted Local List secara otomatis untuk akses cepat lain waktu
-                        TrustManagerService.AddTrustedDevice(cleanTargetId, $"PC Target ({cleanTargetId})");
-                        RefreshTrustedList();
 
                         // Buka Jendela Viewer Remote
                         RemoteViewerWindow viewer = new RemoteViewerWindow(client, cleanTargetId);

@@ -140,8 +140,9 @@ namespace LorreVik
 
         private void ImgScreen_KeyDown(object sender, KeyEventArgs e)
         {
-            // KeyInterop maps the WPF Key to the Windows virtual-key code expected in KeyCode.
-            int vkCode = KeyInterop.VirtualKeyFromKey(e.Key);
+            // KeyInterop maps the WPF Key to the Windows virtual-key code expected in KeyCode; Alt,
+            // Alt combinations and F10 arrive as Key.System with the real key in SystemKey.
+            int vkCode = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
             var inputMsg = new InputEventMessage
             {
                 EventType = InputEventType.KeyDown,
@@ -152,7 +153,7 @@ namespace LorreVik
 
         private void ImgScreen_KeyUp(object sender, KeyEventArgs e)
         {
-            int vkCode = KeyInterop.VirtualKeyFromKey(e.Key);
+            int vkCode = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
             var inputMsg = new InputEventMessage
             {
                 EventType = InputEventType.KeyUp,

@@ -119,7 +119,8 @@ namespace LorreVik.Services
                 sb.AppendLine($"start \"\" \"{currentExe}\"");
                 sb.AppendLine("del \"%~f0\"");
 
-                File.WriteAllText(batchScriptPath, sb.ToString(), Encoding.ASCII);
+                // cmd.exe membaca skrip batch dengan code page OEM
+                File.WriteAllText(batchScriptPath, sb.ToString(), Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
                 // Jalankan skrip batch secara tersembunyi
                 Application.Current.Dispatcher.Invoke(() =>
@@ -144,8 +145,9 @@ namespace LorreVik.Services
                             Application.Current.Shutdown();
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        MessageBox.Show("Gagal menjalankan pembaruan: " + ex.Message, "LorreVik Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 });
             }

@@ -23,7 +23,8 @@ namespace LorreVik.Services
         /// <summary>
         /// Reads trusted devices from local cache storage and automatically links matching thumbnails.
         /// </summary>
-        public static List<TrustedDevice> GetTrustedDevices()
+        /// <param name="throwOnError">If true, a read error is thrown instead of giving an empty list.</param>
+        public static List<TrustedDevice> GetTrustedDevices(bool throwOnError = false)
         {
             try
             {
@@ -59,10 +60,11 @@ namespace LorreVik.Services
             }
             catch
             {
+                if (throwOnError) throw;
             }
 
-            // A missing, unreadable or malformed file all produce an empty list. Callers that then
-            // save write only their own entries over the file.
+            // A missing, unreadable or malformed file all produce an empty list. Callers that save
+            // read with throwOnError, so such a file is left as it is.
             return new List<TrustedDevice>();
         }
 
@@ -127,7 +129,7 @@ namespace LorreVik.Services
             {
                 if (string.IsNullOrWhiteSpace(mungId)) return;
 
-                var devices = GetTrustedDevices();
+                var devices = GetTrustedDevices(throwOnError: true);
                 
                 // Prevent redundant duplicates
                 string cleanTargetId = mungId.Replace(" ", "").Trim();
@@ -190,7 +192,7 @@ namespace LorreVik.Services
         {
             try
             {
-                var devices = GetTrustedDevices();
+                var devices = GetTrustedDevices(throwOnError: true);
                 
                 // A null mungId throws here, ends in the catch and leaves the file unchanged.
                 string cleanTargetId = mungId.Replace(" ", "").Trim();

@@ -23,6 +23,14 @@ namespace LorreVik.Tests
 
             TrustManagerService.RemoveTrustedDevice("123456789");
             Assert.False(TrustManagerService.IsDeviceTrusted("123456789"));
+
+            // A trust file that can't be read is kept as it is, not overwritten by the next add.
+            string trustFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorreVik", "trusted_devices.json");
+            File.WriteAllText(trustFile, "[{\"MungId\":\"111222333\"");
+            TrustManagerService.AddTrustedDevice("987654321", "PC Rumah");
+            string kept = File.ReadAllText(trustFile);
+            File.Delete(trustFile);
+            Assert.Equal("[{\"MungId\":\"111222333\"", kept);
         }
 
         [Fact]

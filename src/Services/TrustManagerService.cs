@@ -138,8 +138,7 @@ namespace LorreVik.Services
                 devices.RemoveAll(d => d.MungId != null && d.MungId.Replace(" ", "").Trim().Equals(cleanTargetId, StringComparison.OrdinalIgnoreCase));
 
                 // Compute matching thumbnail path
-                string safeMungId = mungId.Replace(" ", "").Trim();
-                string thumbPath = GetThumbnailPath(safeMungId);
+                string thumbPath = GetThumbnailPath(cleanTargetId);
 
                 // The stored MungId is the normalized form, and AddedAt is local time.
                 devices.Add(new TrustedDevice
